@@ -76,7 +76,7 @@ class Program
         {
             Path = args[0],
             ProcessId = int.Parse(args[1]),
-            RunDuration = int.Parse(args[2]),
+            Site = int.Parse(args[2]),
             IpAddress = args[3],
             Port = int.Parse(args[4])
         };
