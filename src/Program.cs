@@ -20,6 +20,8 @@ class Program
 
     public static string SatinPath = "c:/satin";
     static private Timer timer;
+    static private int runs;
+    static private object runLock = new object();
     static private void WriteLog(object obj)
     {
         try
@@ -82,8 +84,8 @@ class Program
         };
         SatinPath = parameters.Path;
 
-        // The first run starts at once, then every 30 minutes on a thread-pool thread. The static
-        // field keeps the timer referenced.
+        // The first run starts at once, then every 30 minutes on a thread-pool thread, where it ends
+        // the earlier polling loop. The static field keeps the timer referenced.
         timer = new Timer(RunApp, parameters, 0, (int)TimeSpan.FromMinutes(30).TotalMilliseconds);
 
         // Blocks forever so the process stays alive for the timer.
@@ -137,6 +139,7 @@ class Program
 
     private static void RunApp(object state)
     {
+        int run = Interlocked.Increment(ref runs);
         dynamic parameters = state;
         string satinVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
         string SatinPath = parameters.Path;
@@ -155,6 +158,8 @@ class Program
         WriteLog(string.Format("parameters {0} {1} {2} {3} {4}", SatinPath, processId, p_siteNumber, ipAddress, port));
         UdpClient udpClient = new UdpClient();
         udpClient.Client.ReceiveTimeout = 5000;
+        // A newer run waits here until the earlier loop has seen it and ended.
+        Monitor.Enter(runLock);
 
         try
         {
@@ -162,7 +167,7 @@ class Program
             // datagrams from that endpoint.
             udpClient.Connect(ipAddress, port);
 
-            while (true)
+            while (run == runs)
             {
                 try
                 {
@@ -244,6 +249,7 @@ class Program
         finally
         {
             udpClient.Close();
+            Monitor.Exit(runLock);
         }
     }
 }
