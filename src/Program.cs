@@ -142,20 +142,20 @@ class Program
         int run = Interlocked.Increment(ref runs);
         dynamic parameters = state;
         string satinVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-        string SatinPath = parameters.Path;
+        string satinPath = parameters.Path;
         int processId = parameters.ProcessId;
-        int p_siteNumber = parameters.Site;
+        int siteNumber = parameters.Site;
         string ipAddress = parameters.IpAddress;
         int port = parameters.Port;
 
-        if (string.IsNullOrEmpty(ipAddress) || port <= 0 || p_siteNumber <= 0)
+        if (string.IsNullOrEmpty(ipAddress) || port <= 0 || siteNumber <= 0)
         {
             WriteLog("Missing IP, port, or site number.");
             return;
         }
 
         WriteLog("satin-get-data.exe v" + satinVersion);
-        WriteLog(string.Format("parameters {0} {1} {2} {3} {4}", SatinPath, processId, p_siteNumber, ipAddress, port));
+        WriteLog(string.Format("parameters {0} {1} {2} {3} {4}", satinPath, processId, siteNumber, ipAddress, port));
         UdpClient udpClient = new UdpClient();
         udpClient.Client.ReceiveTimeout = 5000;
         // A newer run waits here until the earlier loop has seen it and ended.
@@ -201,7 +201,7 @@ class Program
                     }
                     // The doubled braces are literal braces. siteNumber goes out as a JSON string
                     // and lastLogId as a number.
-                    string jsonString = string.Format("{{\"siteNumber\":\"{0}\",\"lastLogId\":{1}}}", p_siteNumber, lastLogId);
+                    string jsonString = string.Format("{{\"siteNumber\":\"{0}\",\"lastLogId\":{1}}}", siteNumber, lastLogId);
                     byte[] sendBytes = Encoding.ASCII.GetBytes(jsonString);
                     udpClient.Send(sendBytes, sendBytes.Length);
 
@@ -231,11 +231,11 @@ class Program
                 }
                 catch (SocketException ex)
                 {
-                    WriteLog(string.Format("A network error occurred: {0} \n parameters {1}, {2}, {3}", ex.Message, ipAddress, port, p_siteNumber));
+                    WriteLog(string.Format("A network error occurred: {0} \n parameters {1}, {2}, {3}", ex.Message, ipAddress, port, siteNumber));
                 }
                 catch (Exception ex)
                 {
-                    WriteLog(string.Format("An error occurred: {0} \n parameters {1}, {2}, {3}", ex.Message, ipAddress, port, p_siteNumber));
+                    WriteLog(string.Format("An error occurred: {0} \n parameters {1}, {2}, {3}", ex.Message, ipAddress, port, siteNumber));
                 }
                 // Waits 5 s between polls, including after errors.
                 Thread.Sleep(5000);
