@@ -29,10 +29,9 @@ class Program
             string path = Path.Combine(SatinPath, "log/satin-get-data.txt");
             // Strings become one timestamped line and Dictionary entries one line each. Any other
             // type logs empty text.
-            bool condition = obj.GetType() == typeof(string);
             string log = "";
             Type objType = obj.GetType();
-            if (condition)
+            if (objType == typeof(string))
             {
                 log = string.Format("{0:yyyy-MM-dd HH:mm:ss} {1}", DateTime.Now, obj);
             }
@@ -171,8 +170,7 @@ class Program
             {
                 try
                 {
-                    int lastLogId = 0;
-                    lastLogId = GetLastMessageNumber();
+                    int lastLogId = GetLastMessageNumber();
 
                     // Store the last log ID in lastLogId.txt
                     string lastLogIdFile = "lastLogId.txt";
